@@ -387,8 +387,9 @@ internal sealed class MainForm : Form
         help.Controls.Add(link);
         help.Controls.Add(text);
         // This relies on the layout table being the form's first control, as added in the
-        // constructor.
+        // constructor. The hidden browser leaves the table first, so the panel takes its cell.
         var shell = Controls[0] as TableLayoutPanel;
+        shell?.Controls.Remove(_webView);
         shell?.Controls.Add(help, 0, 1);
     }
 }

@@ -30,4 +30,19 @@ public class MainFormTests
         Assert.Equal(HomeUrl, shell.Core.Source);
         Assert.Equal(SiteOpen, shell.Status);
     }
+
+    [Fact]
+    public void MissingRuntimeShowsTheHelpInTheBrowsersPlace()
+    {
+        var dataHome = NewFolder();
+        File.WriteAllText(Path.Combine(dataHome, "Norrivex"), "");
+        using var shell = new Shell(dataHome, shown: false);
+        var browser = shell.WebView;
+        shell.Show();
+        var help = shell.Table.GetControlFromPosition(0, 1);
+
+        Assert.False(browser.Visible);
+        Assert.Equal(RuntimeNeeded, shell.Status);
+        Assert.Equal(RuntimeLink, help.Controls.OfType<LinkLabel>().Single().Text);
+    }
 }

@@ -14,15 +14,14 @@ internal sealed class Shell : IDisposable
     public Shell(string? dataHome = null, bool shown = true)
     {
         // Mono keeps local application data under XDG_DATA_HOME.
-        DataHome = dataHome ?? Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        DataHome = dataHome ?? NewFolder();
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
         Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
         ApplicationConfiguration.Initialize();
         Form = new MainForm();
         if (shown)
         {
-            Form.Show();
-            Application.DoEvents();
+            Show();
         }
     }
 
@@ -43,6 +42,14 @@ internal sealed class Shell : IDisposable
     public string Status => Table.GetControlFromPosition(0, 2).Text;
 
     private Button[] Buttons => Table.GetControlFromPosition(0, 0).Controls.OfType<FlowLayoutPanel>().Single().Controls.OfType<Button>().ToArray();
+
+    public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+
+    public void Show()
+    {
+        Form.Show();
+        Application.DoEvents();
+    }
 
     /// <summary>Raises a control's event as WinForms does, through its protected On method.</summary>
     public static void Raise<TArgs>(Control control, string onEvent, TArgs args) =>
