@@ -35,7 +35,7 @@ namespace Microsoft.Web.WebView2.WinForms
                 CoreWebView2 = new CoreWebView2();
                 CoreWebView2.NavigationCompleted += (_, _) => Invalidate();
             }
-            return Task.FromResult(0);
+            return Task.CompletedTask;
         }
 
         protected override void OnPaint(PaintEventArgs e)
