@@ -119,7 +119,7 @@ internal sealed class MainForm : Form
 
     private static Button MakeButton(string text, Color backColor, Color foreColor)
     {
-        var b = new Button
+        var button = new Button
         {
             Text = text,
             AutoSize = false,
@@ -127,12 +127,12 @@ internal sealed class MainForm : Form
             Height = 34,
             Margin = new Padding(0, 0, 8, 0)
         };
-        b.FlatStyle = FlatStyle.Flat;
-        b.BackColor = backColor;
-        b.ForeColor = foreColor;
-        b.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
-        b.Cursor = Cursors.Hand;
-        return b;
+        button.FlatStyle = FlatStyle.Flat;
+        button.BackColor = backColor;
+        button.ForeColor = foreColor;
+        button.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
+        button.Cursor = Cursors.Hand;
+        return button;
     }
 
     private async void OnShown(object? sender, EventArgs e)
