@@ -301,7 +301,7 @@ internal sealed class MainForm : Form
     private static bool IsTrustedDownloadUrl(string? raw)
     {
         // Browser-created blob exports from the site itself are allowed.
-        if (raw?.StartsWith("blob:https://attendance-portal.example/", StringComparison.OrdinalIgnoreCase) == true)
+        if (raw?.StartsWith("blob:" + HomeUrl, StringComparison.OrdinalIgnoreCase) == true)
         {
             return true;
         }
